@@ -1,0 +1,31 @@
+namespace OutageLog.Core.Probing;
+
+/// <summary>One ping, as far as this product is concerned.</summary>
+/// <param name="RttMs">Round trip in milliseconds; null when the ping failed or timed out.</param>
+public sealed record PingResult(string Target, bool Ok, int? RttMs);
+
+/// <summary>
+/// What a round collected: link state, router and internet pings, and the DNS and HTTP checks.
+/// </summary>
+public sealed class RoundInput
+{
+    public DateTime TimeUtc { get; set; }
+    /// <summary>
+    /// Defaults to true, so a round that never sets it counts as having a link.
+    /// </summary>
+    public bool HasLink { get; set; } = true;
+    public string AdapterName { get; set; } = "";
+    public string GatewayAddress { get; set; } = "";
+    /// <summary>Whether the router has answered this sitting.</summary>
+    public bool GatewayEverAnswered { get; set; }
+
+    public List<PingResult> Internet { get; set; } = new();
+    /// <summary>
+    /// Has no initial value, so it stays null until the round sets it.
+    /// </summary>
+    public PingResult Gateway { get; set; }
+    public bool? DnsOk { get; set; }
+    public int? DnsMs { get; set; }
+    public bool? HttpOk { get; set; }
+    public int? HttpMs { get; set; }
+}
