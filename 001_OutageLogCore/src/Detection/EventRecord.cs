@@ -25,3 +25,17 @@ public sealed class EventRecord
 
     public string Detail { get; set; } = "";
 }
+
+/// <summary>What an incident is. Stored in the log as an integer.</summary>
+public enum EventKind
+{
+    Outage = 1,
+    Slowdown = 2,
+}
+
+/// <summary>What the detector did with an incident this round.</summary>
+public enum ChangeType
+{
+    Opened,
+    Closed,
+}

@@ -354,7 +354,7 @@ public sealed class MonitorEngine
         foreach (var change in changes)
         {
             var e = change.Event;
-            if (change.Type == EventChange.Opened)
+            if (change.Type == ChangeType.Opened)
             {
                 Safe(() => _store.InsertEvent(e));
             }
@@ -484,7 +484,7 @@ public sealed class MonitorEngine
             LicenseText = _licenseText(),
             IntervalSeconds = _settings().ClampedInterval,
             State = last?.State.ToString() ?? "Starting",
-            Source = last is { State: not RoundState.Ok } ? FaultSourceText.Plain(last.Source) : "",
+            Source = last is { State: not RoundState.Online } ? FaultSourceText.Plain(last.Source) : "",
             StateNote = last?.Note ?? "",
             StateSinceUtc = _stateSince == default ? now : _stateSince,
             InternetRttMs = last?.InternetRttMs,

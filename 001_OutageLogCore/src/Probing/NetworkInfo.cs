@@ -9,6 +9,6 @@ namespace OutageLog.Core.Probing;
 public sealed record NetworkInfo(
     bool HasLink,
     string AdapterName,
-    string AdapterType,
+    string Kind,
     IPAddress? Gateway,
     IPAddress? DnsServer);

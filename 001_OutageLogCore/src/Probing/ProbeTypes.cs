@@ -29,3 +29,28 @@ public sealed class RoundInput
     public bool? HttpOk { get; set; }
     public int? HttpMs { get; set; }
 }
+
+/// <summary>A round's verdict; its name is what the status file and the tray icon show.</summary>
+public enum RoundState
+{
+    Online,
+    Slow,
+    Down,
+}
+
+/// <summary>Where a problem most likely lies. Stored in the log as an integer.</summary>
+public enum FaultSource
+{
+    None = 0,
+    Local = 1,
+    Provider = 2,
+    Dns = 3,
+    Unknown = 4,
+}
+
+/// <summary>Performs one round of checks: the real network, or fake readings in a test.</summary>
+public interface IRoundProbe
+{
+    /// <param name="forceWeb">Fetch a web page this round even when it is not due.</param>
+    Task<RoundInput> MeasureAsync(DateTime nowUtc, bool forceWeb, CancellationToken ct);
+}

@@ -3,12 +3,15 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using OutageLog.Core.Detection;
 using OutageLog.Core.Probing;
-using PdfSharp.Fonts;
+using PdfSharpCore.Fonts;
+using PdfSharpCore.Utils;
+using SixLabors.ImageSharp.PixelFormats;
 
 namespace OutageLog.Core.Reporting;
 
@@ -24,7 +27,7 @@ public static class PdfReport
     private static bool _fontsConfigured;
 
     /// <summary>
-    /// Lets PDFsharp use the installed Windows fonts. The setting can only be
+    /// Lets PdfSharpCore find the installed fonts. The setting can only be
     /// made before the first font access, so this runs before the first Write.
     /// </summary>
     public static void EnsureFonts()
@@ -39,7 +42,7 @@ public static class PdfReport
 #pragma warning disable CA1416 // no-op off Windows
                 // PDFsharp throws InvalidOperationException if this is set after fonts have been
                 // resolved. That case is caught below.
-                GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+                GlobalFontSettings.FontResolver = new FontResolver();
 #pragma warning restore CA1416
             }
             catch (InvalidOperationException)
@@ -269,7 +272,8 @@ public static class PdfReport
         {
             try
             {
-                var image = section.AddImage(d.Profile.LogoPath);
+                ImageSource.ImageSourceImpl ??= new ImageSharpImageSource<Rgba32>();
+                var image = section.AddImage(ImageSource.FromFile(d.Profile.LogoPath));
                 image.LockAspectRatio = true;
                 image.Height = Unit.FromCentimeter(1.6);
             }
