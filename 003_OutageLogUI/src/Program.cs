@@ -42,7 +42,7 @@ internal static class Program
                     fileSizeLimitBytes: 1024L * 1024 * 1024,      // 1 GB per file — effectively max, one per day
                     rollingInterval: RollingInterval.Day,
                     retainedFileCountLimit: 14))                   // two weeks back: at most ~14 GB
-                .AddAutoTicket("OutageLog", AppInfo.Version)
+                .AddAutoTicket("OutageLog", AutoTicketLogging.CurrentVersion())
                 .CreateLogger();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }

@@ -133,7 +133,7 @@ public static class CredentialStore
                     System.Security.AccessControl.AccessControlType.Allow));
             info.SetAccessControl(sec);
         }
-        catch (Exception e) when (e is UnauthorizedAccessException or IOException or PlatformNotSupportedException)
+        catch (Exception e) when (e is UnauthorizedAccessException or IOException or PlatformNotSupportedException or NotImplementedException)
         {
             // ACL hardening is defence in depth; failure here must not break saving.
         }
