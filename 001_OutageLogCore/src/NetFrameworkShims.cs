@@ -47,8 +47,11 @@ namespace System.Net.NetworkInformation
             byte[]? buffer, PingOptions? options, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
+            // Mono's string overload looks an address up in reverse first and fails where no name is known.
+            var address = IPAddress.TryParse(hostNameOrAddress, out var parsed) ? parsed
+                : (await Dns.GetHostAddressesAsync(hostNameOrAddress).ConfigureAwait(false))[0];
             using (cancellationToken.Register(ping.SendAsyncCancel))
-                return await ping.SendPingAsync(hostNameOrAddress, (int)timeout.TotalMilliseconds, buffer ?? new byte[32], options).ConfigureAwait(false);
+                return await ping.SendPingAsync(address, (int)timeout.TotalMilliseconds, buffer ?? new byte[32], options).ConfigureAwait(false);
         }
     }
 }
