@@ -82,7 +82,7 @@ public sealed class AppLicenseCore
     public Task<(bool Ok, string Message)> ImportLicenseFileAsync(string path)
     {
         if (!File.Exists(path)) return Task.FromResult((false, "The file does not exist."));
-        var (status, license, why) = Verify(path);
+        var (_, license, why) = Verify(path);
         if (license is null) return Task.FromResult((false, why));
         var target = _o.LicenseFilePath();
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
