@@ -1,13 +1,12 @@
 // STAND-IN for Windows DPAPI (System.Security.Cryptography.ProtectedData), which throws off Windows on
 // .NET and under Mono can't read what .NET wrote. Same namespace and members as the package. The data is
 // really encrypted: AES-CBC with a MAC (HMAC-SHA256 over IV, ciphertext and entropy), under a random key
-// made on first use and kept in a file per scope (machine: the common application data folder; user: the
-// user's local application data folder). One format for .NET and Mono, so both read each other's files.
+// made on first use and kept in the common application data folder. Only the machine scope, the one
+// OutageLog calls. One format for .NET and Mono, so both read each other's files.
 namespace System.Security.Cryptography;
 
 public enum DataProtectionScope
 {
-    CurrentUser,
     LocalMachine,
 }
 
@@ -17,7 +16,7 @@ public static class ProtectedData
 
     public static byte[] Protect(byte[] userData, byte[]? optionalEntropy, DataProtectionScope scope)
     {
-        var (encKey, macKey) = Keys(scope);
+        var (encKey, macKey) = Keys();
         using var aes = Aes.Create();
         aes.Key = encKey;
         aes.GenerateIV();
@@ -33,7 +32,7 @@ public static class ProtectedData
 
     public static byte[] Unprotect(byte[] encryptedData, byte[]? optionalEntropy, DataProtectionScope scope)
     {
-        var (encKey, macKey) = Keys(scope);
+        var (encKey, macKey) = Keys();
         int bodyLength = encryptedData.Length - MacLength;
         if (bodyLength < IvLength + 16) throw new CryptographicException("The data is not protected data.");
         var mac = Mac(macKey, encryptedData, bodyLength, optionalEntropy);
@@ -58,13 +57,11 @@ public static class ProtectedData
         return hmac.Hash!;
     }
 
-    /// <summary>The scope's two 32-byte keys, from its key file, made on first use.</summary>
-    static (byte[] Enc, byte[] Mac) Keys(DataProtectionScope scope)
+    /// <summary>The machine's two 32-byte keys, from its key file, made on first use.</summary>
+    static (byte[] Enc, byte[] Mac) Keys()
     {
-        var folder = Environment.GetFolderPath(scope == DataProtectionScope.LocalMachine
-            ? Environment.SpecialFolder.CommonApplicationData
-            : Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
-        var path = Path.Combine(folder, "dpapi-stand-in", scope == DataProtectionScope.LocalMachine ? "machine.key" : "user.key");
+        var folder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolderOption.Create);
+        var path = Path.Combine(folder, "dpapi-stand-in", "machine.key");
         if (!File.Exists(path))
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);

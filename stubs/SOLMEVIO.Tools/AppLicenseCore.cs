@@ -1,11 +1,14 @@
 // STAND-IN for the maker's shared licensing library (SOLMEVIO.Tools), which no package registry serves.
 // Only the members OutageLog calls. A license file is accepted only when its signature checks against the
 // pinned public key its key id names, its product matches and it has not expired; anything else is Free.
-// The licence server is not rebuilt: activation, trials and revalidation always refuse (or keep the state).
-// The file format is this stand-in's own: JSON {"keyId", "payload" (base64 of the license JSON),
-// "signature" (base64 ECDSA P-256 / SHA-256 over the payload bytes)}. On .NET Framework the signature
-// can't be checked here, so no file counts as valid there.
+// The licence server is not rebuilt: activation and trials always refuse, and revalidation runs the local
+// check again. The file format is this stand-in's own: JSON {"keyId", "payload" (base64 of the license
+// JSON), "signature" (base64 ECDSA P-256 / SHA-256 over the payload bytes, r and s side by side)}, checked
+// with BouncyCastle on both targets.
 using System.Text.Json;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Security;
 
 namespace SOLMEVIO.Tools;
 
@@ -69,7 +72,12 @@ public sealed class AppLicenseCore
         LicenseManager.Current = license;
     }
 
-    public Task RevalidateIfDueAsync() => Task.CompletedTask; // no licence server: the current state stays
+    /// <summary>No licence server: the installed file is checked again, so an end date that passed counts.</summary>
+    public Task RevalidateIfDueAsync()
+    {
+        Initialize();
+        return Task.CompletedTask;
+    }
 
     public Task<(bool Ok, string Message)> ActivateAsync(string licenseKey, string email, Action<string>? progress = null) =>
         Task.FromResult((false, "The license server could not be reached, so the key was not activated."));
@@ -142,13 +150,10 @@ public sealed class AppLicenseCore
 
     static bool SignatureValid(string pem, byte[] payload, byte[] signature)
     {
-#if NETFRAMEWORK
-        return false;
-#else
-        using var ecdsa = System.Security.Cryptography.ECDsa.Create();
-        ecdsa.ImportFromPem(pem);
-        return ecdsa.VerifyData(payload, signature, System.Security.Cryptography.HashAlgorithmName.SHA256);
-#endif
+        var signer = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
+        signer.Init(false, (AsymmetricKeyParameter)new PemReader(new StringReader(pem)).ReadObject());
+        signer.BlockUpdate(payload, 0, payload.Length);
+        return signer.VerifySignature(signature);
     }
 }
 

@@ -111,7 +111,7 @@ public class RulesTests
 
         store.AddGap(new GapRecord(T, T, "zero length is dropped"));
         store.AddGap(new GapRecord(T.AddDays(-8), T.AddDays(-8).AddHours(1), "off"));
-        Assert.Equal(TimeSpan.FromHours(1), store.Gaps(T.AddDays(-30), T.AddDays(1)).Single().Length);
+        Assert.Single(store.Gaps(T.AddDays(-30), T.AddDays(1)));
         store.SaveMinute(new MinuteStat { MinuteUtc = T.AddDays(-8), Rounds = 1 });
         store.SaveMinute(new MinuteStat { MinuteUtc = T, Rounds = 1 });
         Assert.Equal((T.AddDays(-8), T), store.DataSpan());

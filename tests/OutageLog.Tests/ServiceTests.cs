@@ -11,6 +11,7 @@ public class ServiceTests
     public async Task The_service_monitors_logs_and_stops_cleanly_on_sigterm()
     {
         using var data = new DataFolder(standInSettings: true);
+        File.WriteAllText(data.File("outagelog.db"), "not a database, but long enough to be read as a database header");
         var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "outagelog-svc.dll")) { RedirectStandardOutput = true, RedirectStandardError = true };
         start.Environment["OUTAGELOG_DATA"] = data.Path;
         using var service = Process.Start(start)!;
@@ -34,6 +35,7 @@ public class ServiceTests
         }
         Assert.Equal(0, service.ExitCode);
         Assert.True(StatusFile.Read()!.Stopped);
+        Assert.Single(Directory.GetFiles(data.Path, "outagelog.db.damaged-*"));
         using var store = OutageStore.OpenReadOnly()!;
         Assert.NotNull(store.Heartbeat());
         Assert.NotEmpty(store.Minutes(DateTime.UtcNow.AddHours(-1), DateTime.UtcNow.AddMinutes(1)));

@@ -39,21 +39,24 @@ public sealed class AlertDispatcher : IAlertSink
 
     public AlertDispatcher(Func<AppSettings> settings) => _settings = settings;
 
-    /// <summary>True only when every configured channel took the message; nothing configured sends nothing.</summary>
+    /// <summary>
+    /// True when at least one configured channel took the message, false when every configured channel
+    /// failed (so the caller tries again); nothing configured sends nothing and is true.
+    /// </summary>
     public async Task<bool> SendAsync(AlertMessage message, CancellationToken ct)
     {
-        var ok = true;
+        bool? ok = null;
         foreach (var key in new[] { TeamsKey, SlackKey })
         {
             if (CredentialStore.TryGet(key, out var error) is { } url)
-                ok &= await PostAsync(key, url, message, ct).ConfigureAwait(false);
+                ok = await PostAsync(key, url, message, ct).ConfigureAwait(false) || ok == true;
             else
                 Log.Debug("Alert channel {Key} not used: {Error}", key, error);
         }
         var smtp = _settings().Alerts.Smtp;
         if (smtp.Host.Length > 0 && smtp.To.Count > 0)
-            ok &= await MailAsync(smtp, message, ct).ConfigureAwait(false);
-        return ok;
+            ok = await MailAsync(smtp, message, ct).ConfigureAwait(false) || ok == true;
+        return ok ?? true;
     }
 
     static async Task<bool> PostAsync(string key, string url, AlertMessage message, CancellationToken ct)
