@@ -99,6 +99,29 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void Started_in_the_tray_it_shows_no_window_and_exit_ends_it()
+    {
+        var shown = true;
+        using var done = new ManualResetEventSlim();
+        UiWork.Add(() =>
+        {
+            using var form = new MainForm(editMode: false, startTray: true);
+            EventHandler? exit = null;
+            exit = (_, _) =>
+            {
+                Application.Idle -= exit;
+                shown = form.Visible;
+                Tray(form).ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Exit").PerformClick();
+            };
+            Application.Idle += exit;
+            Application.Run(form);
+            done.Set();
+        });
+        Assert.True(done.Wait(TimeSpan.FromSeconds(10)), "Application.Run did not return after Exit.");
+        Assert.False(shown);
+    }
+
+    [Fact]
     public void Check_now_fills_its_box()
     {
         File.Copy(StandInSettings(), Paths.SettingsFile);
@@ -135,10 +158,17 @@ public sealed class MainFormTests : IDisposable
             Find<TextBox>(form, "teams").Text = "https://hooks.example/teams";
             Find<Button>(form, "save").PerformClick();
             Assert.Equal("Saved.", Find<Label>(form, "message").Text);
+            Assert.Equal(new[] { "10.77.1.1", "10.77.1.2" }, SettingsStore.Load().PingTargets);
+
+            // What Save cleaned up shows as it was stored: an empty list is the default targets.
+            Find<TextBox>(form, "pingTargets").Text = "";
+            Find<Button>(form, "save").PerformClick();
+            var stored = SettingsStore.Load().PingTargets;
+            Assert.Equal(new AppSettings().Sanitized().PingTargets, stored);
+            Assert.Equal(string.Join(Environment.NewLine, stored), Find<TextBox>(form, "pingTargets").Text);
         });
         var saved = SettingsStore.Load();
         Assert.Equal(10, saved.IntervalSeconds);
-        Assert.Equal(new[] { "10.77.1.1", "10.77.1.2" }, saved.PingTargets);
         Assert.False(saved.Alerts.OnDns);
         Assert.Equal(new[] { "ops@example.com" }, saved.Alerts.Smtp.To);
         Assert.Equal("https://hooks.example/teams", CredentialStore.TryGet("alert:teams", out _));
