@@ -99,26 +99,39 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Started_in_the_tray_it_shows_no_window_and_exit_ends_it()
+    public void Started_in_the_tray_it_shows_no_window_follows_the_service_and_exit_ends_it()
     {
+        StatusFile.Write(new ServiceStatus { HeartbeatUtc = DateTime.UtcNow, State = "Slow" });
         var shown = true;
+        System.Drawing.Icon? icon = null;
         using var done = new ManualResetEventSlim();
         UiWork.Add(() =>
         {
             using var form = new MainForm(editMode: false, startTray: true);
-            EventHandler? exit = null;
-            exit = (_, _) =>
+            EventHandler? started = null;
+            started = (_, _) =>
             {
-                Application.Idle -= exit;
+                Application.Idle -= started;
                 shown = form.Visible;
-                Tray(form).ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Exit").PerformClick();
+                var ui = SynchronizationContext.Current!;
+                StatusFile.Write(new ServiceStatus { HeartbeatUtc = DateTime.UtcNow, State = "Down" });
+                Task.Run(async () =>
+                {
+                    for (var waited = 0; waited < 15000 && icon != TrayIcons.Down; waited += 250)
+                    {
+                        await Task.Delay(250);
+                        ui.Send(_ => icon = Tray(form).Icon, null);
+                    }
+                    ui.Post(_ => Tray(form).ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Exit").PerformClick(), null);
+                });
             };
-            Application.Idle += exit;
+            Application.Idle += started;
             Application.Run(form);
             done.Set();
         });
-        Assert.True(done.Wait(TimeSpan.FromSeconds(10)), "Application.Run did not return after Exit.");
+        Assert.True(done.Wait(TimeSpan.FromSeconds(25)), "Application.Run did not return after Exit.");
         Assert.False(shown);
+        Assert.Same(TrayIcons.Down, icon);
     }
 
     [Fact]
