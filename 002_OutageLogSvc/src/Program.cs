@@ -135,7 +135,7 @@ namespace OutageLog.Svc
             output.WriteLine("  outagelog-svc.exe secret set teams|slack|smtp      save a webhook address or the mail password (standard input; administrator)");
             // Only an explicit help request exits with 0. A known command with missing arguments
             // also prints this text but exits with 1.
-            return args[0] is "--help" or "-h" ? 0 : 1;
+            return args[0].ToLowerInvariant() is "--help" or "-h" ? 0 : 1;
         }
 
         private static int PrintStatus(TextWriter output)

@@ -1,4 +1,5 @@
 using System.Net;
+using OutageLog.Core.Config;
 using OutageLog.Core.Probing;
 
 namespace OutageLog.Tests;
@@ -25,5 +26,14 @@ public class NetworkTests
         var silent = await DnsClient.QueryAsync(IPAddress.Parse("10.77.1.2"), "www.outagelog.test", TimeSpan.FromMilliseconds(300), CancellationToken.None);
         Assert.False(silent.Ok);
         Assert.Equal(-1, silent.ResponseCode);
+    }
+
+    [Fact]
+    public async Task A_round_cancelled_while_pinging_the_router_ends_in_a_cancellation()
+    {
+        using var data = new DataFolder(standInSettings: true);
+        var settings = SettingsStore.Load();
+        var probe = new NetworkProbe(() => settings);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => probe.MeasureAsync(DateTime.UtcNow, false, new CancellationToken(true)));
     }
 }

@@ -82,7 +82,7 @@ public sealed class NetworkProbe : IRoundProbe
         // ping.
         var gatewayTask = net.Gateway is null
             ? Task.FromResult<PingResult?>(null)
-            : PingAsync(net.Gateway.ToString(), ct).ContinueWith(t => t.Result, TaskScheduler.Default);
+            : PingAsync(net.Gateway.ToString(), ct).ContinueWith(t => t.Result, ct, TaskContinuationOptions.None, TaskScheduler.Default);
 
         // One ping per target, all at once. With no targets, Internet ends up empty.
         var internetTasks = s.PingTargets.Select(t => PingAsync(t, ct)).ToList();
