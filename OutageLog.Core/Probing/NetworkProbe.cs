@@ -111,11 +111,11 @@ public sealed class NetworkProbe : IRoundProbe
 
         // A real web request is slower than a ping, so it is not paid for every round:
         // it runs every third round, when asked for, and whenever no ping answered or DNS failed.
-        var noPageLoadedYet = input.Internet.Count == 0 || input.Internet.All(p => !p.Ok);
+        var noPingAnswered = input.Internet.Count == 0 || input.Internet.All(p => !p.Ok);
 
         // Rounds 3, 6, 9 and so on ask for a page. With an empty ping target list, every round
         // does.
-        if (forceWeb || noPageLoadedYet || input.DnsOk == false || _round % 3 == 0)
+        if (forceWeb || noPingAnswered || input.DnsOk == false || _round % 3 == 0)
         {
             var (ok, ms) = await WebAsync(s.WebTargets, ct).ConfigureAwait(false);
             input.HttpOk = ok;

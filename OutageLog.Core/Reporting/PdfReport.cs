@@ -124,7 +124,7 @@ public static class PdfReport
 
         Heading(section, "Summary");
         var summary = NewTable(section, 8.2, 8.8);
-        Row2(summary, "Time monitored", FaultFree(ReportBuilder.Duration(d.MonitoredSeconds)));
+        Row2(summary, "Time monitored", ReportBuilder.Duration(d.MonitoredSeconds));
         // A null percentage means too little data, and it is shown as text rather than as 0 %.
         Row2(summary, "Time the connection was up",
             d.AvailabilityPercent is { } pct
@@ -242,8 +242,6 @@ public static class PdfReport
         d.Branded && d.Profile.CompanyName.Length > 0
             ? d.Profile.CompanyName + "   Created " + Stamp(d, d.GeneratedUtc)
             : "Created with OutageLog " + d.Version + " on " + Stamp(d, d.GeneratedUtc);
-
-    private static string FaultFree(string s) => s;
 
     /// <summary>
     /// A value not listed here gets an empty explanation cell.
