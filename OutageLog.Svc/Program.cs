@@ -98,7 +98,7 @@ namespace OutageLog.Svc
         {
             // Folders and license state are set up before any command, so the status and license
             // texts reflect the current license file.
-            Core.Config.Paths.EnsureAll();
+            Paths.EnsureAll();
             AppLicense.Initialize();
             switch (args[0].ToLowerInvariant())
             {
@@ -140,15 +140,15 @@ namespace OutageLog.Svc
 
         private static int PrintStatus(TextWriter output)
         {
-            var status = Core.Engine.StatusFile.Read();
+            var status = StatusFile.Read();
             if (status is null) { output.WriteLine("The service has not written a status yet (it has never run on this computer)."); return 1; }
             // Liveness is judged from the stored heartbeat against the current time. The exit code
             // is 0 only when the service is alive, so scripts can test it.
-            var alive = Core.Engine.StatusFile.IsServiceAlive(status, DateTime.UtcNow);
+            var alive = StatusFile.IsServiceAlive(status, DateTime.UtcNow);
             output.WriteLine($"Service: {(alive ? "running" : "NOT running")} (version {status.Version}, last heartbeat {status.HeartbeatUtc:u})");
             output.WriteLine($"Plan: {status.PlanName} - {status.LicenseText}");
             // Numbers use the invariant culture, and a missing measurement prints as "-".
-            output.WriteLine($"Connection: {status.State}{(status.Source.Length > 0 ? " - " + status.Source : "")} since {status.StateSinceUtc:u}; ping {status.InternetRttMs?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "-"} ms, router {status.GatewayRttMs?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "-"} ms, DNS {status.DnsMs?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "-"} ms, web {status.HttpMs?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "-"} ms ({status.PingsOk}/{status.PingsTotal} pings answered)");
+            output.WriteLine($"Connection: {status.State}{(status.Source.Length > 0 ? " - " + status.Source : "")} since {status.StateSinceUtc:u}; ping {status.InternetRttMs?.ToString(CultureInfo.InvariantCulture) ?? "-"} ms, router {status.GatewayRttMs?.ToString(CultureInfo.InvariantCulture) ?? "-"} ms, DNS {status.DnsMs?.ToString(CultureInfo.InvariantCulture) ?? "-"} ms, web {status.HttpMs?.ToString(CultureInfo.InvariantCulture) ?? "-"} ms ({status.PingsOk}/{status.PingsTotal} pings answered)");
             if (status.OpenOutageStartUtc is { } start) { output.WriteLine($"Outage in progress since {start:u} ({status.OpenOutageSource})"); }
             if (status.Notice is not null) { output.WriteLine(status.Notice); }
             return alive ? 0 : 1;
@@ -156,7 +156,7 @@ namespace OutageLog.Svc
 
         private static async Task<int> SelfTestAsync(TextWriter output)
         {
-            var settings = Core.Config.SettingsStore.Load();
+            var settings = SettingsStore.Load();
             var probe = new NetworkProbe(() => settings);
             // The whole round of checks is capped at 20 seconds.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
@@ -203,12 +203,12 @@ namespace OutageLog.Svc
             if (store is null) { output.WriteLine("There is no log yet (the service has never run on this computer)."); return 1; }
             // The window ends now; with the default 7 days it covers the last 7 × 24 hours.
             var endUtc = DateTime.UtcNow;
-            var report = ReportBuilder.Build(store, endUtc.AddDays(-days), endUtc, ReportProfile.Load(), Core.Config.SettingsStore.Load(), null, plan.Branding, AutoTicketLogging.CurrentVersion());
+            var report = ReportBuilder.Build(store, endUtc.AddDays(-days), endUtc, ReportProfile.Load(), SettingsStore.Load(), null, plan.Branding, AutoTicketLogging.CurrentVersion());
             if (pdf is not null) { PdfReport.Write(report, pdf); output.WriteLine("Wrote " + pdf); }
             if (csv is not null) { CsvReport.Write(report, csv); output.WriteLine("Wrote " + csv); }
             // Availability is null when there is nothing to compute it from, and then prints as
             // "n/a".
-            output.WriteLine($"{report.OutageCount} outage(s), {report.SlowdownCount} slowdown(s), availability {report.AvailabilityPercent?.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) ?? "n/a"} %");
+            output.WriteLine($"{report.OutageCount} outage(s), {report.SlowdownCount} slowdown(s), availability {report.AvailabilityPercent?.ToString("0.00", CultureInfo.InvariantCulture) ?? "n/a"} %");
             return 0;
         }
 
@@ -241,7 +241,7 @@ namespace OutageLog.Svc
             var value = Console.In.ReadToEnd().Trim();
             if (value.Length == 0) { output.WriteLine("Refused: nothing was read from standard input."); return 1; }
             try { CredentialStore.Set(key, value); }
-            catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or System.Security.Cryptography.CryptographicException)
+            catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or CryptographicException)
             { output.WriteLine("Refused: the secret could not be saved (run as administrator): " + ex.Message); return 1; }
             output.WriteLine("Saved (encrypted).");
             return 0;

@@ -111,6 +111,5 @@ public sealed class AppSettings
     /// Uri lower-cases the scheme, so HTTP and HTTPS addresses written in capitals pass too.
     /// </summary>
     static bool IsHttpUrl(string s) =>
-        Uri.TryCreate(s, UriKind.Absolute, out var u) && u.Scheme == Uri.UriSchemeHttp
-        || Uri.TryCreate(s, UriKind.Absolute, out var u2) && u2.Scheme == Uri.UriSchemeHttps;
+        Uri.TryCreate(s, UriKind.Absolute, out var u) && (u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeHttps);
 }

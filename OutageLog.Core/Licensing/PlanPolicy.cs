@@ -97,7 +97,7 @@ public static class PlanPolicy
         }
         // "30" gives 30, while "0", "-5", "abc" and "2.5" all give 7. int.TryParse's default style
         // accepts surrounding spaces.
-        return int.TryParse(value, out var days) && days > 0 ? days : PlanPolicy.FreeHistoryDays;
+        return int.TryParse(value, out var days) && days > 0 ? days : FreeHistoryDays;
     }
 
     /// <summary>The plan the app is running on now, from whatever verified licence is installed.</summary>

@@ -39,11 +39,9 @@ public static class PdfReport
             if (_fontsConfigured) return;
             try
             {
-#pragma warning disable CA1416 // no-op off Windows
                 // PDFsharp throws InvalidOperationException if this is set after fonts have been
                 // resolved. That case is caught below.
                 GlobalFontSettings.FontResolver = new FontResolver();
-#pragma warning restore CA1416
             }
             catch (InvalidOperationException)
             {

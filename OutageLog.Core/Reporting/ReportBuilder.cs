@@ -79,10 +79,9 @@ public static class ReportBuilder
             .OrderByDescending(s => s.Seconds).ToList();
 
         // Day rollup in the report's zone.
-        var zoneUsed = data.Zone;
         // SpecifyKind makes the conversion treat the stored time as UTC whatever Kind it carries.
         DateOnly LocalDate(DateTime utc) =>
-            DateOnly.FromDateTime(TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(utc, DateTimeKind.Utc), zoneUsed));
+            DateOnly.FromDateTime(TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(utc, DateTimeKind.Utc), data.Zone));
         var days = new SortedDictionary<DateOnly, (double Mon, double Down, int Out, int Slow, double RttSum, int RttN)>();
         foreach (var m in minutes)
         {
@@ -105,7 +104,7 @@ public static class ReportBuilder
                 var date = LocalDate(cursor);
                 // Midnight is computed in the zone, so days of 23 or 25 hours around a clock
                 // change get their true length.
-                var nextMidnight = TimeZoneInfo.ConvertTimeToUtc(date.AddDays(1).ToDateTime(TimeOnly.MinValue), zoneUsed);
+                var nextMidnight = TimeZoneInfo.ConvertTimeToUtc(date.AddDays(1).ToDateTime(TimeOnly.MinValue), data.Zone);
                 var segEnd = nextMidnight < end ? nextMidnight : end;
                 var cur = days.GetValueOrDefault(date);
                 var seconds = Math.Max(0, (segEnd - cursor).TotalSeconds);
