@@ -230,9 +230,9 @@ namespace OutageLog.Svc
             // Only these three names are accepted; each maps to a fixed credential key.
             var key = args[2].ToLowerInvariant() switch
             {
-                "teams" => "alert:teams",
-                "slack" => "alert:slack",
-                "smtp" => "alert:smtp:password",
+                "teams" => AlertDispatcher.TeamsKey,
+                "slack" => AlertDispatcher.SlackKey,
+                "smtp" => AlertDispatcher.SmtpPasswordKey,
                 _ => null,
             };
             if (key is null) { output.WriteLine("Usage: secret set teams|slack|smtp (the value is read from standard input)"); return 1; }

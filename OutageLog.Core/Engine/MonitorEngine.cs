@@ -131,9 +131,9 @@ public sealed class MonitorEngine
         }
 
         Safe(() => _store.SetHeartbeat(now));
-        if (Safe(() => _store.GetMeta("first_run_utc")) is null)
+        if (Safe(() => _store.GetMeta(OutageStore.FirstRunKey)) is null)
         {
-            Safe(() => _store.SetMeta("first_run_utc", OutageStore.Text(now)));
+            Safe(() => _store.SetMeta(OutageStore.FirstRunKey, OutageStore.Text(now)));
         }
         _lastRoundUtc = now;
         // Prune also sets _lastPrune, so the hourly prune in StepAsync counts from start-up.
